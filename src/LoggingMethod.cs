@@ -17,10 +17,9 @@ namespace Pelrevan.Common.Logging
 		protected static string m_DateTimeFormat = "yyyyMMdd-HHmmss";
 
 		/// <summary>
-		/// Indexed by logging level, so a level outside 0 to 6 makes WriteLogEntry throw
-		/// IndexOutOfRangeException on the writer thread.
+		/// Indexed by logging level, 0 to 7; level 7 is the one AlwaysLog writes at.
 		/// </summary>
-		protected static string[] m_LogLevel = {"Trace", "Detail", "Instrument Message", "Info", "Warning", "Error", "Critical Error"};
+		protected static string[] m_LogLevel = {"Trace", "Detail", "Instrument Message", "Info", "Warning", "Error", "Critical Error", "Always"};
 		#endregion static variables
 
 		protected LogWriter m_LogWriter;

@@ -78,6 +78,19 @@ namespace Pelrevan.Common.Logging.Tests
 			Assert.False(Has(lines, "below warning"));
 		}
 
+		[Fact]
+		public void AlwaysLogPassesAnyActiveLevel()
+		{
+			Log log = m_Manager.GetLog("Always");
+			log.LoggingLevel = Log.LOG_LEVEL_CRITICAL_ERROR;
+			log.Error("Src", "an error");
+			log.AlwaysLog("Src", "always there");
+			m_Manager.Shutdown();
+
+			string[] lines = Lines("app.log");
+			Assert.Contains(lines, line => line.Contains("severity=\"Always\"><![CDATA[always there]]>"));
+			Assert.False(Has(lines, "an error"));
+		}
 	}
 
 	public class PropertyTests : LogFolderTest
