@@ -323,9 +323,9 @@ namespace Pelrevan.Common.Logging
 				}
 				String directoryString = filename.Substring(0, secondDirectoryDelimiterIndex);
 				String newFileNameString = filename.Substring(secondDirectoryDelimiterIndex + 1);
-				// The name is split at its first dot, so an instance name that contains a dot
-				// gives a pattern that matches no rolled files.
-				int firstDotIndex = newFileNameString.IndexOf('.');
+				// The name is split at its last dot, so an instance name may contain dots but the
+				// extension may not.
+				int firstDotIndex = newFileNameString.LastIndexOf('.');
 				String secondDotType = newFileNameString.Substring(firstDotIndex);
 				newFileNameString = newFileNameString.Substring(0, firstDotIndex);
 

@@ -77,14 +77,12 @@ namespace Pelrevan.Common.Logging {
 		/// <remarks>
 		/// We are getting the property values that we need from the log manager.
 		/// </remarks>
-		internal void NotifyPropertyChanged() 
+		internal void NotifyPropertyChanged(LogManager manager) 
 		{
-			// Always reads through LogManager.Instance, not the manager that built this log, so
-			// logs from another manager take values from the shared one.
-			string s = LogManager.Instance.GetBaseProperty(this, LogManager.PROPERTY_LOGGING_LEVEL);
-			// A non-numeric level throws FormatException here, unlike ResetProperties which falls
-			// back to the default.
-			LoggingLevel = Int32.Parse(s);
+			string s = manager.GetBaseProperty(this, LogManager.PROPERTY_LOGGING_LEVEL);
+			// A missing or non-numeric level falls back to the default, as in ResetProperties.
+			int level;
+			LoggingLevel = Int32.TryParse(s, out level) ? level : LogManager.DEFAULT_LOGGING_LEVEL;
 
 			for (int i = 0; i < m_LoggingMethods.Count; i ++) 
 			{
@@ -363,7 +361,7 @@ namespace Pelrevan.Common.Logging {
 			lock(this)
 			{
 				// skip all this logic if the logging level is too low.
-				if( !m_IsLogClosed && loggingLevel >= m_CurrentLoggingLevel )
+				if( !m_IsLogClosed && Open && loggingLevel >= m_CurrentLoggingLevel )
 				{
 					LoggingMethod method = null;
                 
@@ -507,8 +505,8 @@ namespace Pelrevan.Common.Logging {
 		}
 		public void AlwaysLog( string source, string message)
 		{ 
-			// Level 7 passes any active log's filter; a log at 7 runs no methods, so it is still
-			// not written.
+			// Level 7 passes any active log's filter; a log at 7 is closed, so it is still not
+			// written.
 			LogString( source, message, Log.LOG_LEVEL_DEACTIVATE ); 
 		}
 		#endregion

@@ -81,11 +81,13 @@ namespace Pelrevan.Common.Logging {
 		{
 			get
 			{
-				// The check and assignment are not locked, so two threads arriving first together
-				// could each build a manager.
-				if( _singleton == null)
+				// Locked so two threads arriving first together build one manager.
+				lock( typeof(LogManager) )
 				{
-					_singleton = new LogManager();
+					if( _singleton == null)
+					{
+						_singleton = new LogManager();
+					}
 				}
 
 				return _singleton;
@@ -328,11 +330,14 @@ namespace Pelrevan.Common.Logging {
 		{
 			// Every log re-reads its level after a default changes, even if it has its own
 			// override, so each stays consistent with the table.
-			_baseProperties[name] =  properyValue;
-
-			for (int i = 0; i < m_Logs.Count; i++) 
+			lock(this)
 			{
-				((Log)m_Logs[i]).NotifyPropertyChanged();
+				_baseProperties[name] =  properyValue;
+
+				for (int i = 0; i < m_Logs.Count; i++) 
+				{
+					((Log)m_Logs[i]).NotifyPropertyChanged(this);
+				}
 			}
 		}
 
@@ -355,8 +360,11 @@ namespace Pelrevan.Common.Logging {
 		///
 		public virtual void SetBaseProperty(Log log, string name, string propertyValue)
 		{
-			_baseProperties[log.Name + "." + name] = propertyValue;
-			log.NotifyPropertyChanged();
+			lock(this)
+			{
+				_baseProperties[log.Name + "." + name] = propertyValue;
+				log.NotifyPropertyChanged(this);
+			}
 		}
 
 		/// <summary>
@@ -379,13 +387,16 @@ namespace Pelrevan.Common.Logging {
 		{
 			// Stores the key even if no log of that name exists yet, so a later GetLog picks it
 			// up; only a matching existing log is notified.
-			_baseProperties[logName + "." + name] = propertyValue;
-
-			for (int i = 0; i < m_Logs.Count; i++) 
+			lock(this)
 			{
-				if (((Log)m_Logs[i]).Name.Equals(logName)) 
+				_baseProperties[logName + "." + name] = propertyValue;
+
+				for (int i = 0; i < m_Logs.Count; i++) 
 				{
-					((Log)m_Logs[i]).NotifyPropertyChanged();
+					if (((Log)m_Logs[i]).Name.Equals(logName)) 
+					{
+						((Log)m_Logs[i]).NotifyPropertyChanged(this);
+					}
 				}
 			}
 		}

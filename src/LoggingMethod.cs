@@ -228,9 +228,15 @@ namespace Pelrevan.Common.Logging
 			// NullReferenceException.
 			m_Logs = null;
 
-			// No Join or Purge here, so entries still queued are not written.
-			m_LogWriter.Cancel();
-			m_LogWriter = null;
+			// The writer is already gone when every log was closed or none was opened; otherwise it
+			// is stopped and its queue written before the stream is closed, as in CloseForLog.
+			if (null != m_LogWriter)
+			{
+				m_LogWriter.Cancel();
+				m_LogWriter.Join();
+				m_LogWriter.Purge();
+				m_LogWriter = null;
+			}
 
 			CloseLoggingStream();
 		}
@@ -347,18 +353,17 @@ namespace Pelrevan.Common.Logging
 					{
             LogEntry entry;
 
-						// Count is read outside the lock; an entry added just after this check
-						// still pulses, and Wait releases the lock only once it is waiting, so the
-						// signal is not lost.
+						// Count is read outside the lock, so an entry added just after this check
+						// may pulse before the writer waits; it is checked again under the lock.
 						if ( 0 == m_Queue.Count )
 						{
 							try
 							{
                 lock (m_Queue.SyncRoot)
                 {
-                  // Checked again under the lock so a Cancel that arrived before this point does
-                  // not leave the thread waiting forever.
-                  if (false == m_Cancelled)
+                  // Checked again under the lock so a Cancel or an entry that arrived before this
+                  // point does not leave the thread waiting forever.
+                  if (false == m_Cancelled && 0 == m_Queue.Count)
                   {
 														Monitor.Wait(m_Queue.SyncRoot);
                   }

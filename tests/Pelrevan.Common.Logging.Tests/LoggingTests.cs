@@ -115,6 +115,20 @@ namespace Pelrevan.Common.Logging.Tests
 			Assert.Equal(Log.LOG_LEVEL_CRITICAL_ERROR, plain.LoggingLevel);
 			Assert.Equal("6", m_Manager.GetBaseProperty("PropPlain.loggingLevel"));
 		}
+
+		class OwnManager : LogManager
+		{
+		}
+
+		[Fact]
+		public void LevelChangeReadsTheLogsOwnManager()
+		{
+			LogManager own = new OwnManager();
+			Log log = own.GetLog("Own");
+			own.SetBaseProperty("loggingLevel", Log.LOG_LEVEL_ERROR.ToString());
+			Assert.Equal(Log.LOG_LEVEL_ERROR, log.LoggingLevel);
+			own.Shutdown();
+		}
 	}
 
 	public class LevelChangeTests : LogFolderTest
@@ -122,11 +136,13 @@ namespace Pelrevan.Common.Logging.Tests
 		[Fact]
 		public void DeactivateClosesAndReactivateOpens()
 		{
+			m_Manager.GetLog("Other");
 			Log log = m_Manager.GetLog("Switch");
 			log.LoggingLevel = Log.LOG_LEVEL_INFO;
 			log.LoggingLevel = Log.LOG_LEVEL_DEACTIVATE;
 			Assert.False(log.Open);
 			log.CriticalError("Src", "dropped while closed");
+			log.AlwaysLog("Src", "always while closed");
 			log.LoggingLevel = Log.LOG_LEVEL_ERROR;
 			log.Error("Src", "written again");
 			Assert.Throws<ArgumentException>(() => log.LoggingLevel = 8);
@@ -137,6 +153,7 @@ namespace Pelrevan.Common.Logging.Tests
 			Assert.True(Has(lines, "Log Switch is logging at level 3"));
 			Assert.True(Has(lines, "Log Switch closed"));
 			Assert.False(Has(lines, "dropped while closed"));
+			Assert.False(Has(lines, "always while closed"));
 			Assert.True(Has(lines, "written again"));
 		}
 	}
