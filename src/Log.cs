@@ -130,7 +130,7 @@ namespace Pelrevan.Common.Logging {
 	
 						// Range is checked only when the value differs, so setting the current
 						// level again never throws even if it were out of range.
-						if (value > 7 || value < 0) 
+						if (value > LOG_LEVEL_DEACTIVATE || value < LOG_LEVEL_TRACE) 
 						{
 							throw new System.ArgumentException("Logging level must be from " + LOG_LEVEL_TRACE + 
 								" to " + LOG_LEVEL_DEACTIVATE);

@@ -117,15 +117,14 @@ namespace Pelrevan.Common.Logging
 
 		internal virtual void LogLoggingLevelChange(Log log, int loggingLevel)
 		{
-			// Level 3 is "Info" in m_LogLevel.
-			this.LogString(log, Thread.CurrentThread.Name, this.GetType().ToString(), 3, "Log " + log.Name + " is logging at level " + loggingLevel);
+			this.LogString(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO, "Log " + log.Name + " is logging at level " + loggingLevel);
 		}
 
 		//Notification that the manager closed the log for us
 		protected virtual void NotifyLogClosed(Log log)
 		{
 			// Written straight to the device on the calling thread, bypassing the queue.
-			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), 3, DateTime.Now, "Log " + log.Name + " closed"));
+			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO, DateTime.Now, "Log " + log.Name + " closed"));
 		}
 
 		//notification that the log manager openeed a log for us
@@ -138,10 +137,10 @@ namespace Pelrevan.Common.Logging
 			string instanceVersion = manager.GetBaseProperty(log, "instanceVersion");
 
 
-			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), 3,
+			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 				DateTime.Now, "Log " + log.Name + " opened for " + applicationName + " version " +
 										 applicationVersion + ".  Instance name = " + instanceName + ", Instance version = " + instanceVersion));
-			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), 3,
+			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 				DateTime.Now, "Log " + log.Name + " is logging at level " + log.LoggingLevel));
 		}
 
@@ -154,7 +153,7 @@ namespace Pelrevan.Common.Logging
 			string instanceName = manager.GetBaseProperty(log, "instanceName");
 			string instanceVersion = manager.GetBaseProperty(log, "instanceVersion");
 
-			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), 3,
+			WriteLogEntry(new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 				  DateTime.Now, "Logging device for " + log.Name + " opened for " + applicationName + " version " +
 										 applicationVersion + ".  Instance name = " + instanceName + ", Instance version = " + instanceVersion));
 		}
