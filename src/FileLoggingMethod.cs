@@ -316,18 +316,18 @@ namespace Pelrevan.Common.Logging
 				String filename = _logDevice.FileName;
 				// The directory is cut at the last backslash, or at the last forward slash when
 				// there is no backslash.
-				int secondDirectoryDelimiterIndex = filename.LastIndexOf('\\');
-				if (secondDirectoryDelimiterIndex < 0)
+				int lastDirectoryDelimiterIndex = filename.LastIndexOf('\\');
+				if (lastDirectoryDelimiterIndex < 0)
 				{
-					secondDirectoryDelimiterIndex = filename.LastIndexOf('/');
+					lastDirectoryDelimiterIndex = filename.LastIndexOf('/');
 				}
-				String directoryString = filename.Substring(0, secondDirectoryDelimiterIndex);
-				String newFileNameString = filename.Substring(secondDirectoryDelimiterIndex + 1);
+				String directoryString = filename.Substring(0, lastDirectoryDelimiterIndex);
+				String fileNameString = filename.Substring(lastDirectoryDelimiterIndex + 1);
 				// The name is split at its last dot, so an instance name may contain dots but the
 				// extension may not.
-				int firstDotIndex = newFileNameString.LastIndexOf('.');
-				String secondDotType = newFileNameString.Substring(firstDotIndex);
-				newFileNameString = newFileNameString.Substring(0, firstDotIndex);
+				int lastDotIndex = fileNameString.LastIndexOf('.');
+				String extensionString = fileNameString.Substring(lastDotIndex);
+				fileNameString = fileNameString.Substring(0, lastDotIndex);
 
   				// Check if the directory exists, if it doesn' then just return, no purge is necessary.
 				if (false == Directory.Exists(directoryString))
@@ -345,7 +345,7 @@ namespace Pelrevan.Common.Logging
 					{
 						// Matches rolled files named prefix + yyyyMMdd-HHmmss + extension, as
 						// written by RenameLog.
-						logFilesArray = Directory.GetFiles(directoryString, ( newFileNameString + "????????-??????" + secondDotType ));
+						logFilesArray = Directory.GetFiles(directoryString, ( fileNameString + "????????-??????" + extensionString ));
 
 						DateTime fileDate;
 						TimeSpan fileAge;
@@ -355,7 +355,7 @@ namespace Pelrevan.Common.Logging
 							{
 								// The 15 characters just before the extension are the timestamp;
 								// for example, 20240105-133000 is parsed into 2024-01-05 13:30:00.
-								dateTimeString = logFilesArray[index].Substring(logFilesArray[index].Length - ( secondDotType.Length + 15 ), 15);
+								dateTimeString = logFilesArray[index].Substring(logFilesArray[index].Length - ( extensionString.Length + 15 ), 15);
 
 								fileDate = new DateTime(Convert.ToInt32(dateTimeString.Substring(0, 4)), Convert.ToInt32(dateTimeString.Substring(4, 2)), Convert.ToInt32(dateTimeString.Substring(6, 2)), Convert.ToInt32(dateTimeString.Substring(9, 2)), Convert.ToInt32(dateTimeString.Substring(11, 2)), Convert.ToInt32(dateTimeString.Substring(13, 2)));
 
@@ -382,7 +382,7 @@ namespace Pelrevan.Common.Logging
 				{
 					try
 					{
-						logFilesArray = Directory.GetFiles(directoryString, ( newFileNameString + "????????-??????" + secondDotType ));
+						logFilesArray = Directory.GetFiles(directoryString, ( fileNameString + "????????-??????" + extensionString ));
 						if (logFilesArray.Length > _rolloverFileLimit)
 						{
 							// The timestamp is fixed-width and ordered from year down, so an

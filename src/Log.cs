@@ -408,12 +408,12 @@ namespace Pelrevan.Common.Logging {
 		{
 			lock(this)
 			{
-				LoggingMethod flm = null;
+				LoggingMethod method = null;
 
 				for(IEnumerator it = m_LoggingMethods.GetEnumerator(); it.MoveNext();)
 				{
-					flm = (LoggingMethod)it.Current;
-					flm.CloseForLog(this);
+					method = (LoggingMethod)it.Current;
+					method.CloseForLog(this);
 				}
 			
 				ArrayList list = m_LoggingMethods;
