@@ -559,7 +559,6 @@ namespace Pelrevan.Common.Logging
 			{
 				lock (this)
 				{
-					Exception e;
 					try
 					{
 						m_LogFileName = filename;
@@ -572,15 +571,13 @@ namespace Pelrevan.Common.Logging
 					}
 					catch (IOException ex)
 					{
-						e = ex;
-
 						DateTime dtTime = DateTime.Now;
 
 						try
 						{
 							lock ( Console.Error )
 							{
-								Console.Error.WriteLine( dtTime + ": Caught IOException: " + e.Message + " trying to open file named " + filename );
+								Console.Error.WriteLine( dtTime + ": Caught IOException: " + ex.Message + " trying to open file named " + filename );
 							}
 						}
 						catch ( Exception )
@@ -590,14 +587,13 @@ namespace Pelrevan.Common.Logging
 						//revert to console output as a last resort
 						m_PrintStream = Console.Error;
 
-						throw e;
+						throw ex;
 					}
 				}
 			}
 
 			public void CloseLog()
 			{
-				Exception e;
 				lock (this)
 				{
 					try
@@ -612,14 +608,13 @@ namespace Pelrevan.Common.Logging
 					}
 					catch (Exception ex)
 					{
-						e = ex;
 						DateTime dtTime = DateTime.Now;
 						
 						try
 						{
 							lock ( Console.Error )
 							{
-								Console.Error.WriteLine( dtTime + ": Caught Exception: " + e.Message + " trying to close log file");
+								Console.Error.WriteLine( dtTime + ": Caught Exception: " + ex.Message + " trying to close log file");
 							}
 						}
 						catch ( Exception )

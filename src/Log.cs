@@ -416,8 +416,7 @@ namespace Pelrevan.Common.Logging {
 					method.CloseForLog(this);
 				}
 			
-				ArrayList list = m_LoggingMethods;
-				list.RemoveRange(0,list.Count);
+				m_LoggingMethods.RemoveRange(0,m_LoggingMethods.Count);
 			}
 		}
 		

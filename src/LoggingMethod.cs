@@ -78,9 +78,7 @@ namespace Pelrevan.Common.Logging
 				throw new ArgumentException("Could not locate a class named " + methodName);
 			}
 
-			Type lmType = typeof(LoggingMethod);
-
-			if (false == lmType.IsAssignableFrom(classObject))
+			if (false == typeof(LoggingMethod).IsAssignableFrom(classObject))
 			{
 				throw new ArgumentException("Logging method Class " + methodName + " is not a legal subclass of LoggingMethod!");
 			}
